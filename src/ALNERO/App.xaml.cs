@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace ALNERO.App
+{
+    public partial class App : Application { }
+}
