@@ -6,6 +6,8 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
 using ALNERO.App.Models;
 using ALNERO.App.Services;
 
@@ -70,6 +72,11 @@ namespace ALNERO.App
             BtnSearch.Visibility = Visibility.Collapsed;
             BtnCancel.Visibility = Visibility.Visible;
             SearchOverlay.Visibility = Visibility.Visible;
+            // 検索中アニメーション（フォルダーが横切り、ルーペが回る）
+            FolderScrollTransform.BeginAnimation(TranslateTransform.XProperty,
+                new DoubleAnimation(-50, 120, TimeSpan.FromSeconds(1.5)) { RepeatBehavior = RepeatBehavior.Forever });
+            LoupeRotateTransform.BeginAnimation(RotateTransform.AngleProperty,
+                new DoubleAnimation(0, 360, TimeSpan.FromSeconds(1)) { RepeatBehavior = RepeatBehavior.Forever });
             try
             {
                 var dateFilter = BuildDateFilter();
@@ -91,6 +98,8 @@ namespace ALNERO.App
             catch (OperationCanceledException) { TxtPreview.Text = "検索がキャンセルされました。"; }
             finally
             {
+                FolderScrollTransform.BeginAnimation(TranslateTransform.XProperty, null);
+                LoupeRotateTransform.BeginAnimation(RotateTransform.AngleProperty, null);
                 SearchOverlay.Visibility = Visibility.Collapsed;
                 BtnCancel.Visibility = Visibility.Collapsed;
                 BtnSearch.Visibility = Visibility.Visible;
