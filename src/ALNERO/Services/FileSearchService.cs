@@ -382,7 +382,9 @@ public class FileSearchService
             
             if (char.IsControl(c)) continue;
 
-            string cNorm = SanitizeAndNormalizeString(c.ToString());
+            // 半角の濁点・半濁点は直前の文字と合わせて正規化
+            int charLength = i + 1 < text.Length && (text[i + 1] == 'ﾞ' || text[i + 1] == 'ﾟ') ? 2 : 1;
+            string cNorm = SanitizeAndNormalizeString(text.Substring(i, charLength));
             foreach (char cn in cNorm)
             {
                 char processedChar = cn;
@@ -396,6 +398,7 @@ public class FileSearchService
                 sb.Append(processedChar);
                 map.Add(i);
             }
+            i += charLength - 1;
         }
         string normalizedText = sb.ToString();
 
