@@ -88,7 +88,7 @@ namespace Windows.Media.Ocr
         private OcrEngine(string tesseractLanguage) => _tesseractLanguage = tesseractLanguage;
 
         // tesseract --list-langs の一覧（先頭の見出し行を除く）
-        public static IReadOnlyList<Windows.Globalization.Language> AvailableRecognizerLanguages =>
+        public static IReadOnlyList<Windows.Globalization.Language> AvailableRecognizerLanguages { get; } =
             RunTesseract("--list-langs")
                 .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Skip(1)
