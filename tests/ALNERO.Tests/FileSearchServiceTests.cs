@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ALNERO.App.Models;
@@ -112,12 +113,13 @@ public sealed class FileSearchServiceTests : IDisposable
     {
         WriteFile("both.txt", new string('前', 150) + "定例会議の議事録です。来期の予算は承認されました。");
         WriteFile("one.txt", "議事録だけが書かれたメモ");
+        // BOM なしの Shift_JIS テキスト
+        File.WriteAllBytes(Path.Combine(_drive, "sjis.txt"), CodePagesEncodingProvider.Instance.GetEncoding(932)!.GetBytes("議事録と予算"));
 
         var results = await SearchAsync("議事録, 予算");
 
-        var hit = Assert.Single(results);
-        Assert.Equal("both.txt", hit.FileName);
-        Assert.Contains("議事録", hit.PreviewSnippet);
+        Assert.Equal(new[] { "both.txt", "sjis.txt" }, Names(results));
+        Assert.Contains("議事録", results.Single(r => r.FileName == "both.txt").PreviewSnippet);
     }
 
     [Fact]

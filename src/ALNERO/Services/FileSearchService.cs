@@ -161,8 +161,15 @@ public class FileSearchService
             try
             {
                 using var stream = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                using var reader = new StreamReader(stream, Encoding.Default, true); // BOMによる文字コード判定
-                string content = reader.ReadToEnd();
+                using var reader = new StreamReader(stream, new UTF8Encoding(false, true), true); // BOMによる文字コード判定（BOMなしはUTF-8）
+                string content;
+                try { content = reader.ReadToEnd(); }
+                catch (DecoderFallbackException)
+                {
+                    // UTF-8 として読めなければ Shift_JIS で読み直す
+                    stream.Position = 0;
+                    content = new StreamReader(stream, CodePagesEncodingProvider.Instance.GetEncoding(932)!).ReadToEnd();
+                }
 
                 return EvaluateTextMatch(content, contentKeywords, out snippet);
             }
