@@ -149,7 +149,7 @@ public class FileSearchService
     {
         snippet = "";
 
-        // 画像ファイルは中身の検索をスキップ（要件「画像類は中身の検索を省略してよい」）
+        // 画像ファイルは中身の検索をスキップ
         if (ImageExtensions.Contains(ext))
         {
             return false;
