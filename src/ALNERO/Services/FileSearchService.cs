@@ -205,8 +205,7 @@ public class FileSearchService
                     }
                 }
                 
-                string content = contentBuilder.ToString();
-                return EvaluateTextMatch(content, contentKeywords, out snippet);
+                return EvaluateTextMatch(contentBuilder.ToString(), contentKeywords, out snippet);
             }
             catch (Exception) { return false; }
         }
@@ -253,8 +252,7 @@ public class FileSearchService
                     }
                 }
                 
-                string content = contentBuilder.ToString();
-                return EvaluateTextMatch(content, contentKeywords, out snippet);
+                return EvaluateTextMatch(contentBuilder.ToString(), contentKeywords, out snippet);
             }
             catch { return false; }
         }
@@ -281,8 +279,7 @@ public class FileSearchService
                     }
                 }
                 
-                string content = contentBuilder.ToString();
-                return EvaluateTextMatch(content, contentKeywords, out snippet);
+                return EvaluateTextMatch(contentBuilder.ToString(), contentKeywords, out snippet);
             }
             catch { return false; }
         }
@@ -318,7 +315,7 @@ public class FileSearchService
                             // PNG形式に変換
                             if (image.TryGetPng(out var pngBytes) && pngBytes.Length > 0)
                             {
-                                imageBytes = pngBytes.ToArray();
+                                imageBytes = pngBytes;
                             }
                             // 生のバイト列を取得
                             else
@@ -344,8 +341,7 @@ public class FileSearchService
                     }
                 }
 
-                string content = contentBuilder.ToString();
-                return EvaluateTextMatch(content, contentKeywords, out snippet);
+                return EvaluateTextMatch(contentBuilder.ToString(), contentKeywords, out snippet);
             }
             catch (Exception)
             {
